@@ -20,8 +20,9 @@ public static class SelfTest {
     Engine.Install(root, entries, data.Item2, log, -1);
     foreach (var e in entries) Check(e, "prima installazione / first install", File.ReadAllBytes(target(e)).SequenceEqual(data.Item2[e.episodio]));
     foreach (var e in entries) File.WriteAllBytes(target(e), previous(e));
-    var middle = entries[entries.Length / 2];
-    try { Engine.Install(root, entries, data.Item2, log, entries.Length / 2); Check(middle, "errore simulato non segnalato / simulated failure not reported", false); } catch (IOException) { }
+    var simulated = false;
+    try { Engine.Install(root, entries, data.Item2, log, entries.Length / 2); } catch (IOException x) { simulated = x.Message.StartsWith("Errore simulato"); }
+    Check(entries[entries.Length / 2], "errore simulato / simulated failure", simulated);
     foreach (var e in entries) {
       Check(e, "ripristino / rollback", File.ReadAllBytes(target(e)).SequenceEqual(previous(e)));
       Check(e, "file temporaneo rimasto / staging file left", Directory.GetFiles(Path.GetDirectoryName(target(e)), "*.tmp").Length == 0);
