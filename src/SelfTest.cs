@@ -20,19 +20,20 @@ public static class SelfTest {
     Engine.Install(root, entries, data.Item2, log, -1);
     foreach (var e in entries) Check(e, "prima installazione / first install", File.ReadAllBytes(target(e)).SequenceEqual(data.Item2[e.episodio]));
     foreach (var e in entries) File.WriteAllBytes(target(e), previous(e));
-    var simulated = false;
-    try { Engine.Install(root, entries, data.Item2, log, entries.Length / 2); } catch (IOException x) { simulated = x.Message.StartsWith("Errore simulato"); }
-    Check(entries[entries.Length / 2], "errore simulato / simulated failure", simulated);
+    var middle = entries.Length / 2; var simulated = false;
+    try { Engine.Install(root, entries, data.Item2, log, middle); } catch (IOException x) { simulated = x.Message.StartsWith("Errore simulato"); }
+    Check(entries[middle], "errore simulato / simulated failure", simulated);
     foreach (var e in entries) {
       Check(e, "ripristino / rollback", File.ReadAllBytes(target(e)).SequenceEqual(previous(e)));
       Check(e, "file temporaneo rimasto / staging file left", Directory.GetFiles(Path.GetDirectoryName(target(e)), "*.tmp").Length == 0);
     }
     Engine.Install(root, entries, data.Item2, log, -1);
     var list = Directory.GetFiles(Path.Combine(root, "Backup-Patch-IT"), "RIPRISTINO.txt", SearchOption.AllDirectories);
+    Check(entries[0], "RIPRISTINO.txt", list.Length == 1);
+    var restore = File.ReadAllLines(list[0]);
     foreach (var e in entries) {
-      Check(e, "RIPRISTINO.txt", list.Length == 1);
       var backup = Path.Combine(Path.GetDirectoryName(list[0]), e.episodio.ToString(), e.file);
-      Check(e, "backup", File.Exists(backup) && File.ReadAllBytes(backup).SequenceEqual(previous(e)) && File.ReadAllLines(list[0]).Contains(backup + " -> " + target(e)));
+      Check(e, "backup", File.Exists(backup) && File.ReadAllBytes(backup).SequenceEqual(previous(e)) && restore.Contains(backup + " -> " + target(e)));
       Check(e, "aggiornamento / update", File.ReadAllBytes(target(e)).SequenceEqual(data.Item2[e.episodio]));
     }
   }
