@@ -129,7 +129,7 @@ public static class Engine {
     // an error.
     if (plan.Any(x => x.Existed)) try { File.WriteAllLines(Path.Combine(session, "RIPRISTINO.txt"), plan.Where(x => x.Existed).Select(x => x.Backup + " -> " + x.Target)); } catch { }
     return "Patch italiana installata su tutti e cinque gli episodi.\r\nGli archivi originali sono rimasti invariati.\r\n\r\nItalian patch installed for all five episodes.\r\nOriginal game archives remain unchanged." + (plan.Any(x => x.Existed) ? "\r\nBackup delle patch precedenti / Previous patch backup: " + session : "");
-        }
+  }
 }
 public class InstallerForm : Form {
   TextBox path = new TextBox(), output = new TextBox();
