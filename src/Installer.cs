@@ -20,7 +20,7 @@ public class Entry {
   public string originale_sha256;
 }
 public class Plan {
-  public Entry E;
+  public Entry Entry;
   public string Target, Backup, Stage;
   public byte[] Bytes;
   public bool Existed, Applied;
@@ -86,7 +86,7 @@ public static class Engine {
       if (!payload.ContainsKey(e.episodio) || !Equal(Hash(payload[e.episodio]), e.sha256)) throw new IOException("Dati danneggiati / Corrupted patch data: " + e.episodio);
       var target = Path.Combine(packDir, e.file);
       if (File.Exists(target) && (File.GetAttributes(target) & FileAttributes.ReparsePoint) != 0) throw new IOException("File patch collegato non supportato / Linked patch file not supported.");
-      plan.Add(new Plan { E = e, Target = target, Bytes = payload[e.episodio], Existed = File.Exists(target), Backup = Path.Combine(session, e.episodio.ToString(), e.file), Stage = Path.Combine(packDir, ".MIS-" + Guid.NewGuid().ToString("N") + ".tmp") });
+      plan.Add(new Plan { Entry = e, Target = target, Bytes = payload[e.episodio], Existed = File.Exists(target), Backup = Path.Combine(session, e.episodio.ToString(), e.file), Stage = Path.Combine(packDir, ".MIS-" + Guid.NewGuid().ToString("N") + ".tmp") });
       log("Verificato episodio / Verified episode " + e.episodio + " — " + e.cartella);
     }
     try {
@@ -95,7 +95,7 @@ public static class Engine {
       foreach (var p in plan) {
         // CreateNew fails rather than overwrite if the random staging name already exists.
         using (var s = new FileStream(p.Stage, FileMode.CreateNew, FileAccess.Write)) s.Write(p.Bytes, 0, p.Bytes.Length);
-        if (!Equal(FileHash(p.Stage), p.E.sha256)) throw new IOException("Verifica copia temporanea fallita / Temporary copy verification failed.");
+        if (!Equal(FileHash(p.Stage), p.Entry.sha256)) throw new IOException("Verifica copia temporanea fallita / Temporary copy verification failed.");
       }
       for (var i = 0; i < plan.Count; i++) {
         var p = plan[i];
@@ -109,8 +109,8 @@ public static class Engine {
         // Applied is set before the final hash check, so a target that was written but fails
         // verification is still rolled back.
         p.Applied = true;
-        if (!Equal(FileHash(p.Target), p.E.sha256)) throw new IOException("Verifica finale fallita / Final verification failed.");
-        log("Aggiornato episodio / Updated episode " + p.E.episodio);
+        if (!Equal(FileHash(p.Target), p.Entry.sha256)) throw new IOException("Verifica finale fallita / Final verification failed.");
+        log("Aggiornato episodio / Updated episode " + p.Entry.episodio);
       }
     } catch (Exception ex) {
       var errors = new List<string>();
